@@ -60,6 +60,12 @@ namespace KBpPrcraBD.Tests
                 Assert.Equal(new object[] { "ana", null }, dataOut);
                 Assert.Equal("", error);
             }
+            server.Stop();
+            using (Connect("ana", out result, out dataOut, out error))
+            {
+                Assert.Equal(1, result);
+                Assert.NotEmpty(error);
+            }
         }
 
         [Fact]
@@ -201,11 +207,14 @@ namespace KBpPrcraBD.Tests
                     component.AS_GetRecords("Clientes", 1, out recsOut, 0, null, ref parameters, ref owner));
                 component.Procesar(new object[] { "nomina" }, out dataOut, out error);
                 Restart();
+                Assert.Equal(1, component.Procesar(new object[] { "nomina" }, out dataOut, out error));
                 Assert.Equal(0, component.EjecutarSQL(new object[] { "select 1" }, out dataOut, out error));
                 Assert.Equal(new object[] { "ana", null, "select 1" }, dataOut);
                 Restart();
                 Assert.Equal(1, component.Progreso(new object[] { "nomina" }, out dataOut, out error));
                 Assert.Equal("Proceso desconocido: nomina", error);
+                server.Stop();
+                Assert.Throws<COMException>(() => component.EjecutarSQL(new object[] { "select 1" }, out dataOut, out error));
             }
         }
 

@@ -301,13 +301,13 @@ namespace KBpPrcraBD
             {
                 p_data_out = 0;
                 p_txtError = excComm.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException excTime)
             {
                 p_data_out = 0;
                 p_txtError = excTime.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
@@ -535,13 +535,13 @@ namespace KBpPrcraBD
             {
                 pDataOut = 0;
                 pStError = excComm.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException excTime)
             {
                 pDataOut = 0;
                 pStError = excTime.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
