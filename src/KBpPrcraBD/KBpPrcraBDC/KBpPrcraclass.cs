@@ -16,8 +16,8 @@ namespace KBpPrcraBD
         private object g_data_out;
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
 
         #region IAppServer Members
@@ -270,15 +270,15 @@ namespace KBpPrcraBD
         #endregion
         private void InicializaServer()
         {
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1) { throw new COMException(g_Txterror); }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<KBpPrcraBD.ServiceReference.IKBpPrcraWCF>(valueA, valueB).Channel;
+            g_host = host;
+            g_port = port;
+            com = new ServiceWrapper<KBpPrcraBD.ServiceReference.IKBpPrcraWCF>(host, port).Channel;
         }
 
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
