@@ -81,21 +81,21 @@ namespace KBpPrcraBD
         {
             if (CommandText == null) CommandText = "";
             if (Params is DBNull) Params = "";
-            object[] h;
+            object[] arParams;
             if (Params is object[] && !(Params is DBNull))
             {
-                h = (object[])Params;
+                arParams = (object[])Params;
             }
             else
             {
-                h = new object[1];
-                h[0] = Params;
+                arParams = new object[1];
+                arParams[0] = Params;
             }
 
             object objResult;
             try
             {
-                objResult = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref h, ref OwnerData);
+                objResult = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arParams, ref OwnerData);
                 Params = "";
                 return objResult;
             }
@@ -106,7 +106,7 @@ namespace KBpPrcraBD
             catch (System.ServiceModel.CommunicationException excComm)
             {
                 InicializaServer();
-                objResult = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref h, ref OwnerData);
+                objResult = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arParams, ref OwnerData);
                 Params = "";
                 return objResult;
             }
@@ -114,7 +114,7 @@ namespace KBpPrcraBD
             {
 
                 InicializaServer();
-                objResult = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref h, ref OwnerData);
+                objResult = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arParams, ref OwnerData);
                 Params = "";
                 return objResult;
             }
@@ -126,20 +126,20 @@ namespace KBpPrcraBD
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] h;
+            object[] arData;
             if (!(Data is DBNull))
             {
-                h = (object[])Data;
+                arData = (object[])Data;
             }
             else
             {
-                h = new object[1];
-                h[0] = "";
+                arData = new object[1];
+                arData[0] = "";
             }
 
             try
             {
-                return com.AS_DataRequest(ProviderName, h);
+                return com.AS_DataRequest(ProviderName, arData);
             }
             catch (System.ServiceModel.FaultException excFaul)
             {
@@ -148,7 +148,7 @@ namespace KBpPrcraBD
             catch (System.ServiceModel.CommunicationException excComm)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, h);
+                return com.AS_DataRequest(ProviderName, arData);
             }
             catch (System.TimeoutException excTime)
             {
@@ -315,7 +315,7 @@ namespace KBpPrcraBD
             }
         }
 
-        #region IKactusPrcraClass Members
+        #region IKBpPrcra Members
         public int Generic(object pDataIN, out object pDataOUT)
         {
             if (pDataIN is DBNull)
